@@ -2,6 +2,18 @@ using UnityEngine;
 
 namespace OpenWaters
 {
+    /// <summary>
+    /// Idle and Calibrating leave the height and biome hooks vanilla; Analyzing lets island analysis
+    /// sample the built terrain; Ready applies every change.
+    /// </summary>
+    internal enum GenerationStage
+    {
+        Idle,
+        Calibrating,
+        Analyzing,
+        Ready
+    }
+
     internal sealed class GenerationSession
     {
         /// <summary>

@@ -23,6 +23,10 @@ namespace OpenWaters
         public readonly int[] BiomeCells = new int[9];
     }
 
+    internal delegate Heightmap.Biome GetBiomeDelegate(float wx, float wy, float oceanLevel, bool waterAlwaysOcean);
+
+    internal delegate float GetHeightDelegate(float wx, float wy);
+
     internal static class IslandAnalysis
     {
         /// <summary>
@@ -57,6 +61,7 @@ namespace OpenWaters
         public static bool Analyzing => _analyzing;
         public static bool Ready => _cellIsland != null;
         public static int StartCells => _startCells;
+        public static float CellSize => _cellSize;
         public static IReadOnlyList<IslandInfo> Islands => _islands;
         public static IslandInfo StartIsland => _startIsland != 65535 && _islands != null ? _islands[_startIsland] : null;
         private const float AnchorSearchRadius = 500f;

@@ -3,6 +3,14 @@ using System;
 namespace OpenWaters
 {
     /// <summary>
+    /// 2-D noise with values of about 0 to 1.
+    /// </summary>
+    internal interface INoise
+    {
+        float Perlin(double x, double y);
+    }
+
+    /// <summary>
     /// The defaults leave heights unchanged: frequency 1, full land, undamped detail, no peak
     /// protection, and a compression factor of 1.
     /// </summary>

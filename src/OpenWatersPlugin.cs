@@ -107,3 +107,13 @@ public class OpenWatersPlugin : BaseUnityPlugin
         Log.LogInfo($"Open Waters enabled={enabled}");
     }
 }
+
+/// <summary>
+/// The switches the plugin reads while it runs: taken from the config in Awake, and Enabled changed
+/// by SetEnabled.
+/// </summary>
+internal static class OpenWatersSettings
+{
+    public static bool Enabled { get; set; } = true;
+    public static bool DebugSelfTest { get; set; }
+}

@@ -3,6 +3,16 @@ using System.Text;
 
 namespace OpenWaters
 {
+    internal enum PeerInfoPayloadKind
+    {
+        NoExtension,
+        EmptyExtension,
+        OtherMod,
+        Malformed,
+        UnsupportedVersion,
+        OpenWaters
+    }
+
     internal static class PeerInfoPayload
     {
         private const string VersionPrefix = "OWS";

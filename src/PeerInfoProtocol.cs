@@ -31,6 +31,16 @@ namespace OpenWaters
         }
     }
 
+    internal enum RemoteSettingsStatus
+    {
+        NotReceived,
+        InvalidPayload,
+        NoSnapshot,
+        SeedMismatch,
+        IncompatibleGenerator,
+        Accepted
+    }
+
     /// <summary>
     /// Stores only the latest successfully decoded host snapshot.
     /// </summary>

@@ -14,6 +14,16 @@ namespace OpenWaters
         public readonly List<int> AbsorbedIds = new List<int>();
     }
 
+    /// <summary>
+    /// An island as the selector sees it: its id, its cell count and its bounding box in grid cells.
+    /// </summary>
+    internal struct IslandCandidate
+    {
+        public int Id;
+        public int Cells;
+        public int MinX, MaxX, MinY, MaxY;
+    }
+
     internal static class StartIslandSelector
     {
         /// <summary>

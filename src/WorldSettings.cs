@@ -331,9 +331,9 @@ namespace OpenWaters
             if (directories == null || string.IsNullOrEmpty(seed)) return null;
             foreach (var directory in directories)
             {
-                var path = toSidecarPath(directory);
                 try
                 {
+                    var path = toSidecarPath(directory);
                     WorldSettings settings;
                     if (WorldSettingsCodec.TryParse(read(path), seed, out settings)) return path;
                 }
