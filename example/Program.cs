@@ -41,6 +41,7 @@ while ((line = Console.ReadLine()) != null)
             Console.WriteLine($"biome {WorldGenerator.instance.GetBiome(float.Parse(numbers[0]), float.Parse(numbers[1]))}");
             break;
         case "host":
+            if (ZNet.instance == null) { Console.WriteLine("Start a world first."); break; }
             ZNet.instance.OpenServer(int.Parse(argument));
             bool joined = false;
             while (!joined || ZNet.instance.GetPeerConnections() > 0)

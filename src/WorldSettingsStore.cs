@@ -31,7 +31,7 @@ namespace OpenWaters
 
         private static readonly RemoteSettingsState _remote = new RemoteSettingsState();
 
-        public static ISidecarStorage Storage = new FileSidecarStorage();
+        private static readonly ISidecarStorage Storage = new FileSidecarStorage();
 
         /// <summary>
         /// Why the last ValidateForLoad gave its status.

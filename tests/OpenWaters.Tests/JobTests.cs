@@ -79,6 +79,27 @@ public class JobTests
     }
 
     [Fact]
+    public void AChoiceChangedOrThePanelClosedCancelsARunningPreview()
+    {
+        Game.Menu.OnNewWorld();
+        Game.Click("Medium");
+        Game.Click("Preview");
+        Game.Click("Few");
+        Assert.Equal("Preview cancelled (a choice changed); run it again.", GUILayout.LastFrame[^1]);
+        Assert.Equal(GenerationStage.Idle, GenerationSession.Current.Stage);
+        Assert.False(IslandAnalysis.Analyzing);
+
+        Game.Click("Preview");
+        Game.Menu.m_newWorldPanel.SetActive(false);
+        GameObject.RunFrame();
+        Game.Menu.m_newWorldPanel.SetActive(true);
+        GameObject.RunFrame();
+        Assert.Equal("Preview cancelled (the panel was closed); run it again.", GUILayout.LastFrame[^1]);
+        Assert.False(IslandAnalysis.Analyzing);
+        Game.Click("Vanilla");
+    }
+
+    [Fact]
     public void CreatingAWorldWritesTheChosenSettingsWithTheConfigProfileOrNoSidecar()
     {
         OpenWatersPlugin.MediumDetailDampingConfig.Value = 0.5f;
@@ -161,7 +182,7 @@ public class JobTests
     }
 
     [Theory]
-    [InlineData(WorldSettings.FewIslands, 1)]
+    [InlineData(WorldSettings.MediumIslands, 1)]
     [InlineData(WorldSettings.VanillaIslands, 2)]
     public void TheStartIslandIsCappedAndHoldsOnlyItsAllowedBiomes(int islands, int startBiomes)
     {
@@ -173,7 +194,7 @@ public class JobTests
         Heightmap.Biome allowed = Heightmap.Biome.Ocean | Heightmap.Biome.Meadows
             | (startBiomes == 2 ? Heightmap.Biome.BlackForest : Heightmap.Biome.None);
         (float X, float Y)[] points = Points();
-        int onIsland = 0;
+        int capped = 0, changedBiome = 0;
         for (int i = 0; i < points.Length; i++)
         {
             (float height, Heightmap.Biome biome) = Sample(points[i]);
@@ -182,12 +203,13 @@ public class JobTests
                 Assert.Equal(plain[i], (height, biome));
                 continue;
             }
-            onIsland++;
             Assert.True(height <= CapMetres + 0.01f, $"height {height} at {points[i]}");
             Assert.True((biome & allowed) != 0, $"{biome} at {points[i]}");
+            if (plain[i].Height > CapMetres + 0.01f) capped++;
+            if ((plain[i].Biome & allowed) == 0) changedBiome++;
         }
-        Assert.True(onIsland > 50, $"{onIsland} points on the start island");
-        Assert.Contains(plain, sample => sample.Biome != Heightmap.Biome.Meadows && sample.Biome != Heightmap.Biome.Ocean);
+        Assert.True(IslandAnalysis.IsStartIsland(0f, 0f));
+        Assert.True(capped > 0 && changedBiome > 0, $"capped {capped}, biomes changed {changedBiome}");
     }
 
     [Fact]
