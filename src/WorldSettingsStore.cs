@@ -173,10 +173,12 @@ namespace OpenWaters
         /// </summary>
         private static WorldSettings ReadSidecar(World world, string[] directories)
         {
-            string path = SidecarLocator.FindBySeed(directories, world.m_seedName, Storage.Read,
+            // FindBySeed returns right after the read that parsed, so text is that sidecar's.
+            string text = null;
+            string path = SidecarLocator.FindBySeed(directories, world.m_seedName, file => text = Storage.Read(file),
                 directory => SidecarPath(directory, world.m_worldName));
             if (path == null) return null;
-            WorldSettingsCodec.TryParse(Storage.Read(path), world.m_seedName, out WorldSettings settings);
+            WorldSettingsCodec.TryParse(text, world.m_seedName, out WorldSettings settings);
             return settings;
         }
 
