@@ -23,12 +23,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -36,10 +34,7 @@ namespace BepInEx
     {
         public BepInProcess(string ProcessName)
         {
-            this.ProcessName = ProcessName;
         }
-
-        public string ProcessName { get; }
     }
 
     /// <summary>Takes the log's name and the config file's name from the plugin's BepInPlugin.</summary>
@@ -131,7 +126,7 @@ namespace BepInEx.Configuration
         public string Section { get; }
         public string Key { get; }
         public ConfigDescription Description { get; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -141,11 +136,8 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile configFile, string section, string key, T defaultValue, ConfigDescription description)
             : base(configFile, section, key, description)
         {
-            DefaultValue = defaultValue;
             Value = defaultValue;
         }
-
-        public T DefaultValue { get; }
 
         /// <summary>A value outside the description's acceptable range is clamped into it.</summary>
         public T Value
@@ -154,11 +146,7 @@ namespace BepInEx.Configuration
             set => _value = Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
         }
 
-        public override object BoxedValue
-        {
-            get => Value;
-            set => Value = (T)value;
-        }
+        public override object BoxedValue => Value;
     }
 
     /// <summary>

@@ -270,12 +270,10 @@ public class WarningPopup
     {
         Header = header;
         Text = text;
-        OkButtonAction = okButtonAction;
     }
 
     public string Header { get; }
     public string Text { get; }
-    public Action OkButtonAction { get; }
 }
 
 /// <summary>The popups on screen, newest on top; a pushed popup is printed.</summary>
