@@ -211,15 +211,16 @@ public class ZNet : MonoBehaviour
     private void Update()
     {
         m_netTime += 0.02;
-        while (m_listener != null && m_listener.Pending())
-        {
-            Console.WriteLine("[ZNet] A client connected.");
-            OnNewConnection(new ZNetPeer(new ZRpc(m_listener.AcceptSocket())));
-        }
         foreach (ZNetPeer peer in m_peers.ToArray())
         {
             peer.m_rpc.Update();
             if (!peer.m_rpc.IsConnected() && m_peers.Contains(peer)) Disconnect(peer);
+        }
+        // A client accepted in this frame is read from the next one, so it is counted in between.
+        while (m_listener != null && m_listener.Pending())
+        {
+            Console.WriteLine("[ZNet] A client connected.");
+            OnNewConnection(new ZNetPeer(new ZRpc(m_listener.AcceptSocket())));
         }
     }
 
