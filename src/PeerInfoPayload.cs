@@ -34,7 +34,7 @@ namespace OpenWaters
             if (!PeerInfoProtocol.ShouldReadServerExtension(size, position))
                 return PeerInfoPayloadKind.NoExtension;
 
-            if (!TryReadString(bytes, position, out text, out consumed))
+            if (!TryReadString(bytes, position, size - PeerInfoProtocol.VanillaTrailingBytes, out text, out consumed))
                 return PeerInfoPayloadKind.Malformed;
             if (string.IsNullOrEmpty(text))
                 return PeerInfoPayloadKind.EmptyExtension;
@@ -62,12 +62,12 @@ namespace OpenWaters
             return result;
         }
 
-        private static bool TryReadString(byte[] bytes, int position, out string text, out int consumed)
+        private static bool TryReadString(byte[] bytes, int position, int end, out string text, out int consumed)
         {
             text = null;
             consumed = 0;
             var index = position;
-            if (!TryRead7BitLength(bytes, ref index, out var length) || length < 0 || length > bytes.Length - index)
+            if (!TryRead7BitLength(bytes, end, ref index, out var length) || length < 0 || length > end - index)
                 return false;
 
             try { text = Encoding.UTF8.GetString(bytes, index, length); }
@@ -77,7 +77,7 @@ namespace OpenWaters
             return true;
         }
 
-        private static bool TryRead7BitLength(byte[] bytes, ref int index, out int value)
+        private static bool TryRead7BitLength(byte[] bytes, int end, ref int index, out int value)
         {
             value = 0;
             uint result = 0;
@@ -86,7 +86,7 @@ namespace OpenWaters
             // bit set, is rejected.
             for (var i = 0; i < 5; i++)
             {
-                if (index >= bytes.Length) return false;
+                if (index >= end) return false;
                 var b = bytes[index++];
                 result |= (uint)(b & 0x7F) << shift;
                 if ((b & 0x80) == 0)

@@ -467,6 +467,8 @@ internal static class WorldSettingsSync
                     return;
                 case PeerInfoPayloadKind.Malformed:
                     OpenWatersPlugin.Log.LogWarning("[Network] PeerInfo extension is malformed.");
+                    WorldSettingsStore.MarkRemotePayloadInvalid();
+                    RejectWithMessage(rpc, "The server sent a malformed Open Waters payload.");
                     return;
                 case PeerInfoPayloadKind.UnsupportedVersion:
                     OpenWatersPlugin.Log.LogError("[Network] Server sent an unsupported Open Waters payload version.");

@@ -77,12 +77,14 @@ public class MultiplayerTests
     {
         new object[] { "OWS2:islandAmount=0" },
         new object[] { "OWS1:islandAmount=0" },
-        new object[] { "OWS1:" + WorldSettingsCodec.Serialize(new WorldSettings(0, 10000, 0, 0, false, generatorVersion: 2), "net-seed") }
+        new object[] { "OWS1:" + WorldSettingsCodec.Serialize(new WorldSettings(0, 10000, 0, 0, false, generatorVersion: 2), "net-seed") },
+        // A length prefix of 127 with 11 bytes left.
+        new object[] { 127 }
     };
 
     [Theory]
     [MemberData(nameof(Unacceptable))]
-    public void AClientThatCannotAcceptThePayloadTellsTheServerShowsAPopupAndLeaves(string payload)
+    public void AClientThatCannotAcceptThePayloadTellsTheServerShowsAPopupAndLeaves(object payload)
     {
         Game.CreateWorld("NetBadPayload", "net-seed", WorldSettings.VanillaIslands);
         (ZNet server, ZNet client) = Join("NetBadPayload", true, true, out _);
@@ -93,7 +95,8 @@ public class MultiplayerTests
             pkg.Write("net-seed");
             pkg.Write(ZNet.m_world.m_seed);
             pkg.Write(ZNet.m_world.m_worldGenVersion);
-            pkg.Write(payload);
+            if (payload is string text) pkg.Write(text);
+            else pkg.Write((int)payload);
             pkg.Write(1.0);
             pkg.SetPos(0);
             var peers = (List<ZNetPeer>)typeof(ZNet).GetField("m_peers", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(client);
