@@ -22,7 +22,7 @@ namespace OpenWaters
         public static bool UsesGlobalNoise => GenerationSession.Current.UsesGlobalNoise;
         public static float HeightOffset => GenerationSession.Current.HeightOffset;
 
-        private static bool IsFew => GenerationSession.Current.Settings.IslandAmount == 0;
+        private static bool IsFew => GenerationSession.Current.Settings.IslandAmount == WorldSettings.FewIslands;
 
         public static void SetWorld(World world, WorldSettings settings)
         {
@@ -144,7 +144,7 @@ namespace OpenWaters
             }
 
             // IslandAmount 2 keeps the vanilla noise, and only the start-island options can apply.
-            session.UsesGlobalNoise = settings.IslandAmount != 2;
+            session.UsesGlobalNoise = settings.IslandAmount != WorldSettings.VanillaIslands;
 
             NoiseField field = new NoiseField(new UnityNoise(), CreateConfig(session));
             session.Field = field;

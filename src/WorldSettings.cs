@@ -25,8 +25,8 @@ namespace OpenWaters
         }
 
         /// <summary>
-        /// TryParse accepts islandAmount only in 0..2 as literal bounds, so a new value also needs
-        /// that range changed.
+        /// TryParse accepts islandAmount only from FewIslands to VanillaIslands, so a new value also
+        /// needs that range changed.
         /// </summary>
         public const int FewIslands = 0;
         public const int MediumIslands = 1;
@@ -229,7 +229,7 @@ namespace OpenWaters
 
             // All ranges are inclusive. A compression factor or peak protection of 0 is allowed,
             // but a land fraction must be at least 0.01.
-            if (amount < 0 || amount > 2 || radius < WorldSettings.MinWorldRadius || radius > WorldSettings.MaxWorldRadius ||
+            if (amount < WorldSettings.FewIslands || amount > WorldSettings.VanillaIslands || radius < WorldSettings.MinWorldRadius || radius > WorldSettings.MaxWorldRadius ||
                 biomeLimit < 0 || biomeLimit > WorldSettings.MaxBiomeLimit ||
                 startBiomeLimit < 0 || startBiomeLimit > WorldSettings.MaxBiomeLimit ||
                 !IsInRange(fewLandFraction, 0.01f, 1f) || !IsInRange(fewFrequencyScale, .1f, 2f) ||

@@ -15,7 +15,7 @@ namespace OpenWaters
             WorldSettings settings = GenerationSession.Current.Settings;
             // Locations are left untouched when the settings don't affect generation or
             // IslandAmount is 2.
-            if (!settings.AffectsGeneration || settings.IslandAmount == 2) return;
+            if (!settings.AffectsGeneration || settings.IslandAmount == WorldSettings.VanillaIslands) return;
 
             foreach (ZoneSystem.ZoneLocation location in __instance.m_locations)
             {
