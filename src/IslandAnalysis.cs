@@ -280,7 +280,7 @@ namespace OpenWaters
             int anchorLand = land[anchorIndex] ? oldToNew[labels[anchorIndex]] : -1;
             // This is 150000 m² expressed in cells. With 19.53 m cells that is 150000 / 381.5 ≈
             // 393.2, rounded up to 394, and never below 1.
-            int minAreaCells = Mathf.Max(1, Mathf.CeilToInt(150000f / (cellSize * cellSize)));
+            int minAreaCells = Mathf.Max(1, Mathf.CeilToInt(MinStartIslandAreaKm2 * 1000000f / (cellSize * cellSize)));
             IslandCandidate[] candidates = new IslandCandidate[_islands.Length];
             for (int i = 0; i < _islands.Length; i++)
             {

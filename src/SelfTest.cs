@@ -102,7 +102,7 @@ namespace OpenWaters
         private static byte[] Package(string text)
         {
             byte[] textBytes = PeerInfoPayload.EncodeString(text);
-            byte[] packet = new byte[textBytes.Length + 8];
+            byte[] packet = new byte[textBytes.Length + PeerInfoProtocol.VanillaTrailingBytes];
             System.Buffer.BlockCopy(textBytes, 0, packet, 0, textBytes.Length);
             return packet;
         }

@@ -29,7 +29,7 @@ namespace OpenWaters;
 internal static class WorldSettingsSync
 {
     private const string Marker = "OWS1:";
-    private static readonly byte[] ClientMarkerBytes = System.Text.Encoding.UTF8.GetBytes("OWC1");
+    private static readonly byte[] ClientMarkerBytes = System.Text.Encoding.UTF8.GetBytes(ClientMarker);
     private const string ClientMarker = "OWC1";
     private const string ErrorRpc = "OpenWatersError";
 
