@@ -34,8 +34,8 @@ namespace OpenWaters
             int minCells, float cellSize, float radius, float searchRadius, float seamRadius)
         {
             var selection = new StartIslandSelection();
-            var capped = Find(islands, anchorId);
-            if (anchorId >= 0 && capped.Cells >= minCells)
+            var anchorIsland = Find(islands, anchorId);
+            if (anchorId >= 0 && anchorIsland.Cells >= minCells)
             {
                 selection.StartId = anchorId;
             }
@@ -49,7 +49,7 @@ namespace OpenWaters
                     if (island.Cells < minCells) continue;
                     // The seam test compares bounding boxes, not cells, so two islands whose boxes
                     // touch pass even if their land is farther apart.
-                    if (anchorId >= 0 && BBoxDistanceSqr(capped, island, cellSize, radius) > seamSqr) continue;
+                    if (anchorId >= 0 && BBoxDistanceSqr(anchorIsland, island, cellSize, radius) > seamSqr) continue;
 
                     // Grid to world: the cell index times cellSize, minus radius, and MaxX + 1
                     // gives the far edge. Example: cellSize 41, radius 10500, MinX 256 gives left
@@ -76,8 +76,8 @@ namespace OpenWaters
             if (selection.StartId < 0 && anchorId >= 0) selection.StartId = anchorId;
             // An island is absorbed only when an anchor exists, the chosen island differs from it
             // and the anchor island is below minCells.
-            if (selection.StartId >= 0 && anchorId >= 0 && capped.Id != selection.StartId && capped.Cells < minCells)
-                selection.AbsorbedIds.Add(capped.Id);
+            if (selection.StartId >= 0 && anchorId >= 0 && anchorIsland.Id != selection.StartId && anchorIsland.Cells < minCells)
+                selection.AbsorbedIds.Add(anchorIsland.Id);
 
             return selection;
         }

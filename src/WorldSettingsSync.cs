@@ -477,11 +477,11 @@ internal static class WorldSettingsSync
                     return;
             }
 
-            string settingsSeed = text.Substring(Marker.Length);
+            string settingsText = text.Substring(Marker.Length);
             FieldInfo worldField = AccessTools.Field(typeof(ZNet), "m_world");
             World currentWorld = worldField != null ? worldField.GetValue(null) as World : null;
             string seed = currentWorld != null ? currentWorld.m_seedName : string.Empty;
-            if (!WorldSettingsCodec.TryParse(settingsSeed, seed, out WorldSettings parsed))
+            if (!WorldSettingsCodec.TryParse(settingsText, seed, out WorldSettings parsed))
             {
                 OpenWatersPlugin.Log.LogError("[Network] Server sent invalid Open Waters settings.");
                 WorldSettingsStore.MarkRemotePayloadInvalid();
